@@ -2352,6 +2352,15 @@ public partial class Form1 : Form
 
         public bool? StartWithWindows { get; set; }
     }
+
+    private sealed record BrowserPairStartRequest(string RequestToken, string DeviceName);
+
+    private sealed record BrowserPairClaimRequest(string RequestToken);
+
+    private sealed record PairingClaimRequest(string Code, string DeviceName);
+
+    private sealed record PendingSnapshotRequest();
+
     private static string ConfigPath =>
         Path.Combine(
             Environment.GetFolderPath(

@@ -1,0 +1,35 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace ZALTEREL.Tests;
+
+/// <summary>C1: the Companion started as its users start it.</summary>
+public class CompanionStartTests
+{
+    [Fact]
+    public void StartRecordsTheRunningVersionAndLogsIt()
+    {
+        string statePath = Path.Combine(TestSupport.LocalData, "state.json");
+        File.Delete(statePath);
+        string version = FileVersionInfo.GetVersionInfo(TestSupport.CompanionExe).ProductVersion!;
+
+        using Process companion = TestSupport.StartCompanion(TestSupport.CompanionFolder);
+
+        try
+        {
+            TestSupport.WaitUntil(
+                () => TestSupport.ReadLogs().Contains("Companion version: " + version),
+                60,
+                "the Companion's start");
+        }
+        finally
+        {
+            companion.Kill();
+            companion.WaitForExit();
+        }
+
+        Assert.Contains("ZALTEREL Companion starting.", TestSupport.ReadLogs());
+        using JsonDocument state = JsonDocument.Parse(File.ReadAllText(statePath));
+        Assert.Equal(version, state.RootElement.GetProperty("CompanionVersion").GetString());
+    }
+}
