@@ -126,7 +126,7 @@ public partial class Form1 : Form
         Button browseButton =
             MakeButton("Browse WoW Folder", 28, 400, 548);
 
-        browseButton.Click += (_, _) =>
+        browseButton.Click += async (_, _) =>
         {
             using FolderBrowserDialog dialog = new()
             {
@@ -170,6 +170,7 @@ public partial class Form1 : Form
 
             SaveCompanionConfig(config);
             RefreshFoundationStatus();
+            await RefreshCloudStatusAsync();
 
             MessageBox.Show(
                 $"WoW Forever installation saved:\n\n{selected}",
@@ -769,9 +770,8 @@ public partial class Form1 : Form
                     UseShellExecute = true
                 });
 
-            // This text lacks the leading bullet used by the other status lines.
             cloudStatus.Text =
-                "ZALTEREL Cloud         Waiting for approval...";
+                "●  ZALTEREL Cloud         Waiting for approval...";
 
             cloudStatus.ForeColor =
                 Color.Goldenrod;
