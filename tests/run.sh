@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Builds both programs and runs every test under Xvfb, with HOME in a fresh temporary folder, so
-# that no test touches the real user's config, state, logs or registry.
+# that no test touches the real user's config, state, logs or registry. The cloud and browser
+# stand-ins are started first (stubs/start.sh, as root).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build ZALTEREL.slnx
-xvfb-run -a dotnet test ZALTEREL.slnx --no-build --blame-hang-timeout 5m -e HOME="$(mktemp -d)"
+bash stubs/start.sh
+PATH="$PWD/stubs/run/bin:$PATH" xvfb-run -a dotnet test ZALTEREL.slnx --no-build --blame-hang-timeout 5m -e HOME="$(mktemp -d)"

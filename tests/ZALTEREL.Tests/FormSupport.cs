@@ -71,14 +71,9 @@ internal static class FormSupport
                         boxes.Add(dialog.Text + ": " + text);
                     }
 
-                    if (answer is null)
-                    {
-                        dialog.DialogResult = DialogResult.OK;
-                    }
-                    else
-                    {
-                        answer(dialog);
-                    }
+                    // Answered from the message loop, not inside the tick: Mono fires timers under
+                    // a lock that a dialog opened from the tick would hold for as long as it is open.
+                    dialog.BeginInvoke(new Action(() => (answer ?? (d => d.DialogResult = DialogResult.OK))(dialog)));
                 }
             };
 
@@ -120,11 +115,12 @@ internal static class FormSupport
 
     public static string Status(this Form1 form, string label) => form.Get<Label>(label).Text;
 
-    /// <summary>Clicks a button of the main window, found by its text.</summary>
-    public static void Press(this Form1 form, string buttonText) =>
-        typeof(Control).GetMethod("OnClick", Members)!.Invoke(
-            form.Controls.OfType<Button>().Single(button => button.Text == buttonText),
-            new object[] { EventArgs.Empty });
+    public static Button Button(this Form1 form, string text) =>
+        form.Controls.OfType<Button>().Single(button => button.Text == text);
+
+    /// <summary>Clicks a control as the user does, whether or not the window is shown.</summary>
+    public static void Press(this Control control) =>
+        typeof(Control).GetMethod("OnClick", Members)!.Invoke(control, new object[] { EventArgs.Empty });
 
     public static async Task WaitFor(Func<bool> condition, string what, int seconds = 30)
     {

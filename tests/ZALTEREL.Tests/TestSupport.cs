@@ -13,6 +13,9 @@ internal static class TestSupport
     /// </summary>
     public static string CompanionFolder { get; } = FindCompanionFolder();
 
+    /// <summary>What stubs/start.sh makes: the browser stand-in's saved page, the cloud's data.</summary>
+    public static string StubRun => Path.Combine(CompanionFolder, "..", "..", "..", "..", "stubs", "run");
+
     public static string CompanionExe => Path.Combine(CompanionFolder, "ZALTEREL.Companion.exe");
 
     public static string UpdaterExe => Path.Combine(CompanionFolder, "ZALTEREL.Updater.exe");
