@@ -19,8 +19,9 @@ if [ ! -f "$run/server.crt" ]; then
     -out "$run/server.crt" 2>/dev/null
 fi
 
-if ! cmp -s "$run/ca.crt" /usr/local/share/ca-certificates/zalterel-stand-in.crt; then
-  cp "$run/ca.crt" /usr/local/share/ca-certificates/zalterel-stand-in.crt
+trusted="/usr/local/share/ca-certificates/zalterel-stand-in-$(cksum < "$run/ca.crt" | cut -d' ' -f1).crt"
+if [ ! -f "$trusted" ]; then
+  cp "$run/ca.crt" "$trusted"
   update-ca-certificates > /dev/null
 fi
 
