@@ -3,6 +3,7 @@
 // the update manifest and its downloads, built from the zips in the packages folder; the Command
 // Center page with its pairing codes and browser approvals; code and browser pairing; and snapshot
 // uploads. Paired devices and their last snapshots persist in devices.json in the data folder.
+// A package's published hash may be given in a side file (WoWForeverCommandCenter.zip.sha256).
 // Settings: --data DIR (default: data beside this file) and --packages DIR (default: DATA/packages).
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -61,7 +62,10 @@ JsonObject? Package(HttpRequest request, string file, Func<ZipArchive, string?> 
     {
         ["version"] = readVersion(zip),
         ["downloadUrl"] = $"{BaseUrl(request)}/api/packages/{file}",
-        ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes)),
+        // The hash published with the package: FILE.sha256 when present, else the file's own.
+        ["sha256"] = File.Exists(path + ".sha256")
+            ? File.ReadAllText(path + ".sha256").Trim()
+            : Convert.ToHexStringLower(SHA256.HashData(bytes)),
         ["size"] = bytes.LongLength
     };
 }
