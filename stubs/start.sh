@@ -10,7 +10,8 @@ mkdir -p "$run/bin/https:/companion-cloud.example" "$run/data/packages"
 ln -sfn "$PWD/browser" "$run/bin/https:/companion-cloud.example/app.html"
 
 if [ ! -f "$run/server.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZALTEREL stand-in CA" \
+  # A name of its own, since Mono keeps one trusted CA per name.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZALTEREL stand-in CA $(date +%s%N)" \
     -keyout "$run/ca.key" -out "$run/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=companion-cloud.example" \
     -keyout "$run/server.key" -out "$run/server.csr" 2>/dev/null
