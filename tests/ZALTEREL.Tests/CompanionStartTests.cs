@@ -10,7 +10,14 @@ public class CompanionStartTests
     public void StartRecordsTheRunningVersionAndLogsIt()
     {
         string statePath = Path.Combine(TestSupport.LocalData, "state.json");
+        string logs = Path.Combine(TestSupport.LocalData, "logs");
         File.Delete(statePath);
+
+        if (Directory.Exists(logs))
+        {
+            Directory.Delete(logs, recursive: true);
+        }
+
         string version = FileVersionInfo.GetVersionInfo(TestSupport.CompanionExe).ProductVersion!;
 
         using Process companion = TestSupport.StartCompanion(TestSupport.CompanionFolder);
