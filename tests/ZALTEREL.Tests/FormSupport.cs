@@ -91,6 +91,10 @@ internal static class FormSupport
             finally
             {
                 timer.Dispose();
+
+                // A shown Form1 starts its own timers, which would outlive it in this process.
+                form?.Get<System.Windows.Forms.Timer>("snapshotTimer").Dispose();
+                form?.Get<System.Windows.Forms.Timer>("updateTimer").Dispose();
                 form?.Dispose();
             }
         }, null);

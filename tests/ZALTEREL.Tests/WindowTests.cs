@@ -42,11 +42,14 @@ public class WindowTests
     {
         FormSupport.WriteConfig(new { StartWithWindows = false });
 
-        FormSupport.Run((form, _) =>
+        FormSupport.Run(async (form, _) =>
         {
             NotifyIcon tray = form.Get<NotifyIcon>("trayIcon");
             ToolStripItem Item(string text) => tray.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == text);
             form.Show();
+            await FormSupport.WaitFor(
+                () => form.Get<System.Windows.Forms.Timer>("updateTimer").Enabled && !form.Get<bool>("updateCheckInProgress"),
+                "the start-up work");
 
             form.Close();
             Assert.False(form.Visible);
@@ -58,7 +61,6 @@ public class WindowTests
             Item("Exit").PerformClick();
             Assert.True(form.IsDisposed);
             Assert.False(tray.Visible);
-            return Task.CompletedTask;
         });
     }
 }
