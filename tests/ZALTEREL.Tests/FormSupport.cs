@@ -111,7 +111,8 @@ internal static class FormSupport
     public static T Get<T>(this Form1 form, string field) =>
         (T)typeof(Form1).GetField(field, Members)!.GetValue(form)!;
 
-    public static object? Call(this Form1 form, string method, params object?[] args) =>
+    /// <summary>Calls a private method of Form1; a null form calls a static one.</summary>
+    public static object? Call(this Form1? form, string method, params object?[] args) =>
         typeof(Form1).GetMethod(method, Members)!.Invoke(form, args);
 
     public static Task CallAsync(this Form1 form, string method, params object?[] args) =>

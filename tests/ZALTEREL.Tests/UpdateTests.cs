@@ -142,12 +142,11 @@ public class UpdateTests
         string game = FormSupport.MakeGameFolder(TestSupport.NewFolder(), "1.0.0");
         string staged = Directory.CreateDirectory(Path.Combine(TestSupport.NewFolder(), "WoWForeverCommandCenter")).FullName;
         File.WriteAllText(Path.Combine(staged, "WoWForeverCommandCenter.toc"), "## Version: 2.0.0");
-        object? Call(string method, params object?[] args) =>
-            typeof(Form1).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args);
+        Form1? statics = null;
 
-        string backup = (string)Call("BackupInstalledAddon", game)!;
+        string backup = (string)statics.Call("BackupInstalledAddon", game)!;
 
-        Assert.Equal("FailedRolledBack", Call("InstallStagedAddon", game, staged, backup)!.ToString());
+        Assert.Equal("FailedRolledBack", statics.Call("InstallStagedAddon", game, staged, backup)!.ToString());
         Assert.Equal("-- core 1.0.0", Core(game));
     }
 
