@@ -40,6 +40,7 @@ public partial class Form1 : Form
     private bool updateCheckInProgress;
     private bool addonUpdateDeferred;
     private string? lastObservedSnapshotId;
+    private static string? lastSnapshotParseError;
 
     private static readonly HttpClient Http = new()
     {
@@ -2123,14 +2124,19 @@ public partial class Form1 : Form
         }
         catch (Exception ex)
         {
-            // A parse failure shows a message box with the full exception. This method also runs
-            // from the 3-second snapshot timer, so a file that keeps failing to parse raises a box
-            // on every tick.
-            MessageBox.Show(
-                ex.ToString(),
-                "ZALTEREL Snapshot Parser Error",
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Error);
+            // A parse failure shows a message box with the full exception, once for each distinct
+            // error. This method also runs from the 3-second snapshot timer, so a file that keeps
+            // failing to parse must not raise a box on every tick.
+            if (ex.Message != lastSnapshotParseError)
+            {
+                lastSnapshotParseError = ex.Message;
+
+                MessageBox.Show(
+                    ex.ToString(),
+                    "ZALTEREL Snapshot Parser Error",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+            }
 
             return null;
         }

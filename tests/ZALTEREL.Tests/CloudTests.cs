@@ -149,7 +149,7 @@ public class CloudTests
             snapshotId + "\\\",\\\"character_name\\\":\\\"Thr\\233ll\\\"}\",\n}\n");
         string token = PairedToken();
 
-        FormSupport.Run(async (form, _) =>
+        List<string> boxes = FormSupport.Run(async (form, _) =>
         {
             async Task Sync(string token, string status)
             {
@@ -165,8 +165,14 @@ public class CloudTests
             form.Call("CheckForNewSnapshot");
             await Task.Delay(1000);
             Assert.Equal("sent", form.Status("syncStatus"));
+
+            // A payload that fails to parse is reported once, not on every tick.
+            File.WriteAllText(file, "WoWForeverCommandCenterDB = {\n\t[\"pendingExport\"] = \"ZALTEREL2JSON:{\\\"snapshot_id\\\":}\",\n}\n");
+            form.Call("CheckForNewSnapshot");
+            form.Call("CheckForNewSnapshot");
         });
 
+        Assert.Single(boxes, box => box.StartsWith("ZALTEREL Snapshot Parser Error: "));
         Assert.Contains("snapshot " + snapshotId, Page());
     }
 }
