@@ -40,6 +40,7 @@ public partial class Form1 : Form
     private bool updateCheckInProgress;
     private bool addonUpdateDeferred;
     private string? lastObservedSnapshotId;
+    private bool snapshotUploadInProgress;
     private static string? lastSnapshotParseError;
 
     private static readonly HttpClient Http = new()
@@ -1915,7 +1916,8 @@ public partial class Form1 : Form
 
     /// <summary>
     /// This is async void and is started from the timer without being awaited, so a slow upload can
-    /// overlap the next tick. lastObservedSnapshotId is set only after a successful upload.
+    /// overlap the next tick; such a tick uploads nothing. lastObservedSnapshotId is set only after
+    /// a successful upload.
     /// </summary>
     private async void CheckForNewSnapshot()
     {
@@ -1963,7 +1965,8 @@ public partial class Form1 : Form
 
             // Only a snapshot_id different from the last uploaded one is sent. A failed upload
             // leaves the id unchanged, so the same snapshot is retried on the next tick.
-            if (snapshotId == lastObservedSnapshotId)
+            if (snapshotId == lastObservedSnapshotId ||
+                snapshotUploadInProgress)
             {
                 return;
             }
@@ -1985,8 +1988,12 @@ public partial class Form1 : Form
             syncStatus.ForeColor =
                 Muted;
 
+            snapshotUploadInProgress = true;
+
             bool success =
                 await UploadSnapshotAsync(root);
+
+            snapshotUploadInProgress = false;
 
             if (!success)
             {
