@@ -218,6 +218,7 @@ public partial class Form1 : Form
                         companionUpdaterPath))
                 {
                     updateButton.Text = "Updating Companion...";
+                    trayIcon.Visible = false;
                     // The return stops the finally block from touching the button after exit has
                     // begun.
                     Application.Exit();
@@ -1704,6 +1705,7 @@ public partial class Form1 : Form
                     "https://companion-cloud.example/api/addon/manifest",
                     companionUpdaterPath))
             {
+                trayIcon.Visible = false;
                 Application.Exit();
                 return;
             }
