@@ -114,15 +114,27 @@ internal sealed class ZalterelSelfUpdateCoordinator
 
         // Clears leftovers from an earlier attempt at the same version so staging starts from an
         // empty folder.
-        if (Directory.Exists(updateRoot))
+        try
         {
-            Directory.Delete(
-                updateRoot,
-                recursive: true);
-        }
+            if (Directory.Exists(updateRoot))
+            {
+                Directory.Delete(
+                    updateRoot,
+                    recursive: true);
+            }
 
-        Directory.CreateDirectory(
-            updateRoot);
+            Directory.CreateDirectory(
+                updateRoot);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(
+                "Could not prepare the update " +
+                "folder: " +
+                ex.Message);
+
+            return false;
+        }
 
         bool downloaded =
             await _downloader.DownloadAsync(
