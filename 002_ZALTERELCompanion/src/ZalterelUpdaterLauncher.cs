@@ -79,7 +79,7 @@ internal sealed class ZalterelUpdaterLauncher
                         arguments,
 
                     UseShellExecute = true
-                });
+                })?.Dispose();
 
             _logger.Info(
                 "Standalone updater launched " +
