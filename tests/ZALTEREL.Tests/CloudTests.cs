@@ -40,7 +40,7 @@ public class CloudTests
         FormSupport.Run(async (form, _) =>
         {
             form.Button("Open Command Center").Press();
-            await FormSupport.WaitFor(() => File.Exists(saved), "the browser stand-in");
+            await TestSupport.WaitFor(() => File.Exists(saved), "the browser stand-in");
         });
 
         Assert.Contains("<h1>ZALTEREL Command Center</h1>", File.ReadAllText(saved));
@@ -54,14 +54,14 @@ public class CloudTests
         List<string> boxes = FormSupport.Run(async (form, boxes) =>
         {
             form.Get<Label>("cloudStatus").Press();
-            await FormSupport.WaitFor(() => form.Status("cloudStatus") == "●  ZALTEREL Cloud         Waiting for approval...", "the approval request");
+            await TestSupport.WaitFor(() => form.Status("cloudStatus") == "●  ZALTEREL Cloud         Waiting for approval...", "the approval request");
 
             foreach (Match approve in Regex.Matches(Page(), "href=\"([^\"]+approve=[0-9a-f]+)\""))
             {
                 await Cloud.GetStringAsync(approve.Groups[1].Value);
             }
 
-            await FormSupport.WaitFor(() => boxes.Count == 2, "the pairing");
+            await TestSupport.WaitFor(() => boxes.Count == 2, "the pairing");
             Assert.EndsWith("Connected", form.Status("cloudStatus"));
         }, dialog => dialog.DialogResult = dialog.Text == "Pair ZALTEREL Companion" ? DialogResult.Yes : DialogResult.OK);
 
@@ -79,7 +79,7 @@ public class CloudTests
         {
             form.Get<Label>("cloudStatus").Press();
             form.Get<Label>("cloudStatus").Press();
-            await FormSupport.WaitFor(() => boxes.Count == 4, "the pairing");
+            await TestSupport.WaitFor(() => boxes.Count == 4, "the pairing");
             Assert.EndsWith("Connected", form.Status("cloudStatus"));
         }, dialog =>
         {
@@ -155,7 +155,7 @@ public class CloudTests
             {
                 FormSupport.WriteConfig(new { WowPath = game, DeviceToken = token });
                 form.Call("CheckForNewSnapshot");
-                await FormSupport.WaitFor(() => form.Status("syncStatus").StartsWith(status), status);
+                await TestSupport.WaitFor(() => form.Status("syncStatus").StartsWith(status), status);
             }
 
             await Sync("never-issued", "●  Upload Failed      Thréll — Will retry");

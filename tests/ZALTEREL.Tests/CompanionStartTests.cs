@@ -7,7 +7,7 @@ namespace ZALTEREL.Tests;
 public class CompanionStartTests
 {
     [Fact]
-    public void StartRecordsTheRunningVersionAndLogsIt()
+    public async Task StartRecordsTheRunningVersionAndLogsIt()
     {
         string statePath = Path.Combine(TestSupport.LocalData, "state.json");
         string logs = Path.Combine(TestSupport.LocalData, "logs");
@@ -24,10 +24,10 @@ public class CompanionStartTests
 
         try
         {
-            TestSupport.WaitUntil(
+            await TestSupport.WaitFor(
                 () => TestSupport.ReadLogs().Contains("Companion version: " + version),
-                60,
-                "the Companion's start");
+                "the Companion's start",
+                60);
         }
         finally
         {

@@ -127,21 +127,6 @@ internal static class FormSupport
     public static void Press(this Control control) =>
         typeof(Control).GetMethod("OnClick", Members)!.Invoke(control, new object[] { EventArgs.Empty });
 
-    public static async Task WaitFor(Func<bool> condition, string what, int seconds = 30)
-    {
-        DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
-
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-            {
-                throw new TimeoutException("Timed out waiting for " + what);
-            }
-
-            await Task.Delay(100);
-        }
-    }
-
     public static void WriteConfig(object config)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);

@@ -61,12 +61,12 @@ public class GameFolderTests
         List<string> boxes = FormSupport.Run(async (form, boxes) =>
         {
             form.Button("Browse WoW Folder").Press();
-            await FormSupport.WaitFor(() => boxes.Count == 1, "the invalid folder warning");
+            await TestSupport.WaitFor(() => boxes.Count == 1, "the invalid folder warning");
             Assert.False(FormSupport.ReadConfig().TryGetProperty("WowPath", out var none) && none.GetString() is not null);
 
             chosen = valid;
             form.Button("Browse WoW Folder").Press();
-            await FormSupport.WaitFor(() => boxes.Count == 2, "the saved folder message");
+            await TestSupport.WaitFor(() => boxes.Count == 2, "the saved folder message");
             Assert.Equal(valid, FormSupport.ReadConfig().GetProperty("WowPath").GetString());
             Assert.EndsWith("Connected — " + valid, form.Status("wowStatus"));
             Assert.EndsWith("Not paired", form.Status("cloudStatus"));

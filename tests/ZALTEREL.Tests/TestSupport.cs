@@ -38,18 +38,18 @@ internal static class TestSupport
             UseShellExecute = false
         })!;
 
-    public static void WaitUntil(Func<bool> condition, int seconds, string what)
+    public static async Task WaitFor(Func<bool> condition, string what, int seconds = 30)
     {
-        Stopwatch watch = Stopwatch.StartNew();
+        DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
 
         while (!condition())
         {
-            if (watch.Elapsed.TotalSeconds > seconds)
+            if (DateTime.UtcNow > deadline)
             {
                 throw new TimeoutException("Timed out waiting for " + what);
             }
 
-            Thread.Sleep(200);
+            await Task.Delay(100);
         }
     }
 

@@ -49,7 +49,7 @@ public class UpdateTests
         for (int press = 1; press <= presses; press++)
         {
             button.Press();
-            await FormSupport.WaitFor(() => boxes.Count == press && button.Enabled, "the update check");
+            await TestSupport.WaitFor(() => boxes.Count == press && button.Enabled, "the update check");
         }
     });
 
@@ -151,7 +151,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void ANewerReleaseIsInstalledThroughTheUpdaterAndStarted()
+    public async Task ANewerReleaseIsInstalledThroughTheUpdaterAndStarted()
     {
         // Built by tests/run.sh with -p:Version=1.1.0.
         string release = Path.Combine(AppContext.BaseDirectory, "..", "..", "release");
@@ -170,11 +170,11 @@ public class UpdateTests
         try
         {
             using Process companion = TestSupport.StartCompanion(install);
-            TestSupport.WaitUntil(() => companion.HasExited, 60, "the Companion to hand over to the updater");
-            TestSupport.WaitUntil(
+            await TestSupport.WaitFor(() => companion.HasExited, "the Companion to hand over to the updater", 60);
+            await TestSupport.WaitFor(
                 () => File.Exists(statePath) && TestSupport.ReadShared(statePath).Contains("\"" + version + "\""),
-                60,
-                "the new version to start");
+                "the new version to start",
+                60);
         }
         finally
         {

@@ -47,7 +47,7 @@ public class WindowTests
             NotifyIcon tray = form.Get<NotifyIcon>("trayIcon");
             ToolStripItem Item(string text) => tray.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == text);
             form.Show();
-            await FormSupport.WaitFor(
+            await TestSupport.WaitFor(
                 () => form.Get<System.Windows.Forms.Timer>("updateTimer").Enabled && !form.Get<bool>("updateCheckInProgress"),
                 "the start-up work");
 
