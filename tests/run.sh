@@ -6,6 +6,6 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build ZALTEREL.slnx
 # A Companion release for the self-update test, built apart in the Release configuration.
-dotnet build 002_ZALTERELCompanion/ZALTEREL.Companion.csproj -c Release -p:Version=1.1.0 -o tests/ZALTEREL.Tests/bin/release
+dotnet build ZALTEREL.Companion/ZALTEREL.Companion.csproj -c Release -p:Version=1.1.0 -o tests/ZALTEREL.Tests/bin/release
 bash stubs/start.sh
 PATH="$PWD/stubs/run/bin:$PATH" xvfb-run -a dotnet test ZALTEREL.slnx --no-build --blame-hang-timeout 5m -e HOME="$(mktemp -d)"

@@ -73,6 +73,6 @@ internal static class TestSupport
         DirectoryInfo output = new(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         string configuration = output.Parent!.Name;
         DirectoryInfo root = output.Parent.Parent!.Parent!.Parent!.Parent!;
-        return Path.Combine(root.FullName, "002_ZALTERELCompanion", "bin", configuration, "net48");
+        return Path.Combine(root.FullName, "ZALTEREL.Companion", "bin", configuration, "net48");
     }
 }
