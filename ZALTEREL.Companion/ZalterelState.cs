@@ -1,5 +1,3 @@
-using System.ComponentModel.Design;
-
 namespace ZALTEREL.Companion;
 
 /// <summary>
