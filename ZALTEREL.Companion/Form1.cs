@@ -1468,7 +1468,7 @@ public partial class Form1 : Form
             }
 
             // Pruning orders by creation time, not by the timestamp in the name, and keeps the
-            // newest backupsToKeep. The ToList().ToArray() step only copies the array.
+            // newest backupsToKeep.
             DirectoryInfo[] backups =
                 new DirectoryInfo(backupRoot)
                     .GetDirectories(
@@ -1476,7 +1476,6 @@ public partial class Form1 : Form
                     .OrderByDescending(
                         directory =>
                             directory.CreationTimeUtc)
-                    .ToList()
                     .ToArray();
 
             // With five or fewer backups Skip yields nothing and no folder is deleted. A folder
