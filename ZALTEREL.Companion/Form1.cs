@@ -219,8 +219,7 @@ public partial class Form1 : Form
                 {
                     updateButton.Text = "Updating Companion...";
                     trayIcon.Visible = false;
-                    // The return stops the finally block from touching the button after exit has
-                    // begun.
+                    // The return skips the addon check; the finally block still resets the button.
                     Application.Exit();
                     return;
                 }
