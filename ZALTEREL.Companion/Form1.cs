@@ -171,7 +171,7 @@ public partial class Form1 : Form
             config.WowPath = selected;
 
             SaveCompanionConfig(config);
-            RefreshFoundationStatus();
+            RefreshLocalStatus();
             await RefreshCloudStatusAsync();
 
             MessageBox.Show(
@@ -498,7 +498,7 @@ public partial class Form1 : Form
         // and update calls. The timer handlers are attached here, once.
         Shown += async (_, _) =>
         {
-            RefreshFoundationStatus();
+            RefreshLocalStatus();
 
             await RefreshCloudStatusAsync();
 
@@ -562,7 +562,7 @@ public partial class Form1 : Form
         return button;
     }
 
-    private void RefreshFoundationStatus()
+    private void RefreshLocalStatus()
     {
         string? wowPath = DetectWow();
 
@@ -1736,7 +1736,7 @@ public partial class Form1 : Form
 
             if (result.Result == AddonUpdateResult.Installed)
             {
-                RefreshFoundationStatus();
+                RefreshLocalStatus();
                 await RefreshCloudStatusAsync();
             }
         }

@@ -18,12 +18,12 @@ public class GameFolderTests
         {
             FormSupport.Run((form, _) =>
             {
-                form.Call("RefreshFoundationStatus");
+                form.Call("RefreshLocalStatus");
                 Assert.EndsWith("Connected — " + saved, form.Status("wowStatus"));
                 Assert.EndsWith("Not installed", form.Status("addonStatus"));
 
                 Directory.Delete(Path.Combine(saved, "WTF"));
-                form.Call("RefreshFoundationStatus");
+                form.Call("RefreshLocalStatus");
                 Assert.EndsWith("Connected — " + scanned, form.Status("wowStatus"));
                 Assert.EndsWith("ZALTEREL Addon         2.3.4", form.Status("addonStatus"));
                 Assert.Equal(scanned, FormSupport.ReadConfig().GetProperty("WowPath").GetString());
